@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Generic;
+using MonoTorrent.Common;
+using MonoTorrent.Client;
+using MonoTorrent;
+using System.Threading;
+using Meebey.SmartIrc4net;
+using System.ServiceProcess;
+using System.IO;
+
+public class BotTorrent
+{
+    //global classes
+    public static tor.Settings misc = new tor.Settings();
+    public static EngineSettings engineSettings = new EngineSettings(misc.downloadsPath,
+        misc.listenPort, misc.MaxConnections, misc.MaxHalfOpenConnections, misc.MaxDownloadSpeed,
+        misc.MaxUploadSpeed, EncryptionType.RC4Full, misc.AllowLegacyConnections);
+    public static ClientEngine engine;
+    public static TorrentSettings torrentDefaults = new TorrentSettings(4, 150, 5, 10);
+    public static List<TorrentManager> torrents;
+    public static Top10Listener listener;
+    public static List<PeerId> peers; //used for IRC bot
+    public static tor.RssFeedManager rssFeedManager = new tor.RssFeedManager();
+    public static tor.IrcBot bot = new tor.IrcBot();
+
+    //name: InitTorrentEngine
+    //desc: initializes the torrent engine. can only be called once
+    public static void InitTorrentEngine()
+    {
+        //initialize global vars
+        torrents = new List<TorrentManager>();
+        peers = new List<PeerId>();
+
+        //startup engine settings
+        engineSettings.AllowLegacyConnections = misc.AllowLegacyConnections;
+        engineSettings.GlobalMaxConnections = misc.MaxConnections;
+        engineSettings.GlobalMaxDownloadSpeed = misc.MaxDownloadSpeed;
+        engineSettings.GlobalMaxHalfOpenConnections = misc.MaxHalfOpenConnections;
+        engineSettings.GlobalMaxUploadSpeed = misc.MaxUploadSpeed;
+        engineSettings.MinEncryptionLevel = EncryptionType.RC4Full;
+
+        listener = new Top10Listener(25);
+
+        //start engine
+        engine = new ClientEngine(engineSettings);
+        GC.KeepAlive(engine);
+    }
+
+    //name: Begin
+    //desc: starts the torrent bot client
+    public static void Begin()
+    {
+        if (bot.botSettings.ircBotEnabled)
+        {
+            Thread myThread = new Thread(new ThreadStart(tor.IrcBot.InitIrcBot));
+            myThread.Start();
+        }
+
+        InitTorrentEngine();
+
+        //resume old torrents      
+        if (misc.ResumeOnAppStart)
+        {
+            LoadOldTorrents();
+        }
+        else
+        {
+            DeleteOldTorrents();
+        }
+
+        rssFeedManager.DownloadFeeds();
+        rssFeedManager.StartQueue();
+    }
+
+    private static void DeleteOldTorrents()
+    {
+        if (Directory.Exists(misc.downloadsPath))
+        {
+            try
+            {
+                Directory.Delete(misc.downloadsPath, true);
+            }
+            catch (Exception e) { }
+            try
+            {
+                Directory.CreateDirectory(misc.downloadsPath);
+            }
+            catch (Exception e) { }
+        }
+    }
+
+    private static void LoadOldTorrents()
+    {
+        if (!Directory.Exists(misc.torrentsPath))
+        {
+            Directory.CreateDirectory(misc.torrentsPath);
+        }
+        string[] torrentsInDir = Directory.GetFiles(misc.torrentsPath);
+        for (int i = 0; i < torrentsInDir.Length; i++)
+        {
+            if (torrentsInDir[i].EndsWith(".torrent"))
+            {
+                TorrentService.Torrents.TorrentClient.StartTorrent(Path.GetFullPath(torrentsInDir[i]));
+            }
+        }
+    }
+
+    public static void Exit()
+    {
+        Console.WriteLine("Exiting...");
+        Environment.Exit(0);
+    }
+}
