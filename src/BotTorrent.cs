@@ -53,6 +53,7 @@ public class BotTorrent
         if (bot.botSettings.ircBotEnabled)
         {
             Thread myThread = new Thread(new ThreadStart(tor.IrcBot.InitIrcBot));
+            myThread.IsBackground = true; //the service ends on stop while the bot still listens
             myThread.Start();
         }
 

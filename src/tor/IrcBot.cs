@@ -114,7 +114,7 @@ namespace tor
                 BotTorrent.bot.botClient.RfcPrivmsg(e.Data.Channel, "Syntax: !downloadtorrent <URL>. The torrent will be added to list of active torrents.");
                 return;
             }
-            DownloadFile(e.Data.MessageArray[1]);
+            TorrentService.Torrents.TorrentClient.StartTorrent(DownloadFile(e.Data.MessageArray[1]));
         }
 
         public static string DownloadFile(string filetoget)

@@ -27,10 +27,12 @@ namespace tor
 
         protected override void OnStart(string[] args)
         {
+            BotTorrent.Begin();
         }
 
         protected override void OnStop()
         {
+            TorrentService.Torrents.TorrentClient.shutdown();
         }
 
         protected override void Dispose(bool disposing)

@@ -168,10 +168,12 @@ namespace tor
         public string ircKey;
         public string ircPassword;
 
+        public string ConfigFile = "C:\\Windows\\torrentconfig.xml";
+
         public BotSettings()
         {
             XmlDocument doc = new XmlDocument();
-            doc.Load(BotTorrent.misc.ConfigFile);
+            doc.Load(ConfigFile);
             XmlNode node = doc.SelectSingleNode("//settings/irc[@enabled=\'true\']");
 
             if (node == null)
@@ -205,7 +207,7 @@ namespace tor
         {
             XmlDocument doc = new XmlDocument();
             doc.Load(ConfigFile);
-            XmlNode node = doc.SelectSingleNode("//settings/Email[@enabled=true]");
+            XmlNode node = doc.SelectSingleNode("//settings/Email[@enabled='true']");
             SmtpServer = node["SmtpServer"].InnerText;           
         }
     }

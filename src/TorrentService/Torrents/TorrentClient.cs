@@ -100,7 +100,7 @@ namespace TorrentService.Torrents
                 BotTorrent.listener.WriteLine("Hash Failed: " + manager.Torrent.Name + " " + e.PieceIndex + "/" + manager.Torrent.Pieces.Count);
         }
 
-        private static void shutdown()
+        public static void shutdown()
         {
             for (int i = 0; i < BotTorrent.torrents.Count; i++)
                 if (BotTorrent.torrents[i].State != TorrentState.Stopped)
