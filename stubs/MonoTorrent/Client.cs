@@ -2,7 +2,6 @@
 // already under its save path against the torrent's piece hashes and reports its state; no peers
 // connect and nothing is downloaded, so the speed and peer members stay at zero and never fire.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -89,17 +88,14 @@ namespace MonoTorrent.Client
 
     public class ClientEngine
     {
-        private readonly List<TorrentManager> managers = new List<TorrentManager>();
         public ConnectionManager ConnectionManager = new ConnectionManager();
         public int TotalDownloadSpeed { get { return 0; } }
         public int TotalUploadSpeed { get { return 0; } }
 
         public ClientEngine(EngineSettings settings) { }
 
-        public void Register(TorrentManager manager)
-        {
-            managers.Add(manager);
-        }
+        //no peers to share among the torrents, so nothing to keep
+        public void Register(TorrentManager manager) { }
     }
 
     public class TorrentManager
