@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Xml;
 using MonoTorrent;
 using MonoTorrent.Client;
@@ -20,9 +21,10 @@ public class Service : tor.Service1
 }
 
 //name: Started
-//desc: starts the service once, on the shipped settings pointed at an IRC server of the test's own
+//desc: starts the service once, on the shipped settings pointed at an IRC and a web server of the test's own
 public class Started : IDisposable
 {
+    public static string WebRoot;
     public readonly List<string> Heard = new List<string>();
     private readonly TcpClient irc;
     private readonly StreamReader reader;
@@ -42,13 +44,40 @@ public class Started : IDisposable
 
         TcpListener server = new TcpListener(IPAddress.Loopback, 0);
         server.Start();
-        WriteSettings("//Port", ((IPEndPoint)server.LocalEndpoint).Port.ToString(), "//link", Url("feed.xml"), "//filter", "^Show", "//MaxDownloads", "2");
+        TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        WebRoot = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+        free.Stop();
+        HttpListener web = new HttpListener();
+        web.Prefixes.Add(WebRoot);
+        web.Start();
+        new Thread(() => Serve(web)) { IsBackground = true }.Start();
+        WriteSettings("//Port", ((IPEndPoint)server.LocalEndpoint).Port.ToString(), "//link", Url("feed.xml"), "//filter", "^Show", "//MaxDownloads", "3");
         new Service().Start();
         irc = server.AcceptTcpClient();
         server.Stop();
         irc.GetStream().ReadTimeout = 10000;
         reader = new StreamReader(irc.GetStream());
         HearUntil("JOIN #torrents");
+        Send(":irc.local 353 torbot = #torrents :@tester guest torbot");
+    }
+
+    //answers each request with the file under the working directory, or 404
+    private static void Serve(HttpListener web)
+    {
+        while (true)
+        {
+            HttpListenerContext context = web.GetContext();
+            string path = context.Request.Url.AbsolutePath.Substring(1);
+            if (File.Exists(path))
+            {
+                byte[] data = File.ReadAllBytes(path);
+                context.Response.OutputStream.Write(data, 0, data.Length);
+            }
+            else
+                context.Response.StatusCode = 404;
+            context.Response.Close();
+        }
     }
 
     //writes the shipped settings, changed at the given paths, where the service reads them
@@ -73,12 +102,18 @@ public class Started : IDisposable
 
     public static string Url(string path)
     {
-        return new Uri(Path.GetFullPath(path)).AbsoluteUri;
+        return WebRoot + path;
     }
 
-    public void Say(string text)
+    //tester is an operator of #torrents, guest is not
+    public void Say(string text, string nick = "tester")
     {
-        byte[] line = Encoding.UTF8.GetBytes(":tester!t@localhost PRIVMSG #torrents :" + text + "\r\n");
+        Send(":" + nick + "!t@localhost PRIVMSG #torrents :" + text);
+    }
+
+    private void Send(string text)
+    {
+        byte[] line = Encoding.UTF8.GetBytes(text + "\r\n");
         irc.GetStream().Write(line, 0, line.Length);
     }
 
@@ -130,7 +165,7 @@ public class BotTests : IClassFixture<Started>
     {
         Directory.CreateDirectory("old");
         File.WriteAllText("old/leftover.txt", "");
-        Started.WriteSettings("//downloadsPath", "old", "//ResumeOnAppStart", "false", "//irc/@enabled", "false", "//feed/@enabled", "false");
+        Started.WriteSettings("//downloadsPath", "old", "//ResumeOnAppStart", "false", "//irc/@enabled", "false", "//feed/@enabled", "false", "//Email/@enabled", "false");
         new Service().Start();
     }
 
@@ -145,7 +180,7 @@ public class BotTests : IClassFixture<Started>
     [Fact]
     public void RssQueueStartsNewMatchingItemsUpToMaxDownloads()
     {
-        string items = "";
+        string items = "<item><title>Show.0</title><link>" + Started.Url("web/gone.torrent") + "</link></item>";
         foreach (string title in new[] { "Show.1", "Show.2", "Other.3", "Show.4", "Show.5" })
             items += "<item><title>" + title + "</title><link>" + Started.MakeTorrent("web/" + title + ".torrent", title + ".bin", title) + "</link></item>";
         File.WriteAllText("feed.xml", "<rss><channel>" + items + "</channel></rss>");
@@ -156,6 +191,7 @@ public class BotTests : IClassFixture<Started>
 
         bot.HearUntil("RSS: Started torrent Show.1");
         bot.HearUntil("RSS: Started torrent Show.4");
+        Assert.DoesNotContain(bot.Heard, line => line.Contains("Show.0"));
         Assert.Equal(new[] { "Show.2", "Show.1", "Show.4" }, File.ReadAllLines("rsshistory.dat"));
         Assert.True(File.Exists("torrents/Show.4.torrent"));
         Assert.Contains(BotTorrent.torrents, torrent => torrent.Torrent.Name == "Show.4.bin");
@@ -168,7 +204,12 @@ public class BotTests : IClassFixture<Started>
         bot.Say("!downloadtorrent");
         bot.HearUntil("Syntax: !downloadtorrent <URL>");
 
-        bot.Say("!downloadtorrent " + Started.MakeTorrent("web/fetched.torrent", "fetched.bin", "fetched"));
+        string url = Started.MakeTorrent("web/fetched.torrent", "fetched.bin", "fetched");
+        bot.Say("!downloadtorrent " + new Uri(Path.GetFullPath("web/fetched.torrent")).AbsoluteUri);
+        bot.HearUntil("Could not start the torrent: only http and https links are taken");
+        Assert.False(File.Exists("torrents/fetched.torrent"));
+
+        bot.Say("!downloadtorrent " + url);
         bot.HearUntil("OldState: Hashing NewState: Downloading");
         Assert.True(File.Exists("torrents/fetched.torrent"));
         Assert.Contains(BotTorrent.torrents, torrent => torrent.Torrent.Name == "fetched.bin");
@@ -190,8 +231,12 @@ public class BotTests : IClassFixture<Started>
     [Fact]
     public void JoinAndPartReachTheServer()
     {
+        bot.Say("!join");
+        bot.Say("!die", "guest");
+        bot.Say("!join #guest", "guest");
         bot.Say("!join #x");
         bot.HearUntil("JOIN #x");
+        Assert.DoesNotContain(bot.Heard, line => line.Contains("#guest"));
         bot.Say("!part #x");
         bot.HearUntil("PART #x");
     }

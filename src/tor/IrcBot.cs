@@ -30,13 +30,16 @@ namespace tor
                     threadDT.Start(e);
                     break;
                 case "!join": //joins a channel
-                    BotTorrent.bot.botClient.RfcJoin(e.Data.MessageArray[1]);
+                    if (IsOperator(e) && e.Data.MessageArray.Length > 1)
+                        BotTorrent.bot.botClient.RfcJoin(e.Data.MessageArray[1]);
                     break;
                 case "!part": //parts a channel
-                    BotTorrent.bot.botClient.RfcPart(e.Data.MessageArray[1]);
+                    if (IsOperator(e) && e.Data.MessageArray.Length > 1)
+                        BotTorrent.bot.botClient.RfcPart(e.Data.MessageArray[1]);
                     break;
                 case "!die": //exits the program
-                    BotTorrent.Exit();
+                    if (IsOperator(e))
+                        BotTorrent.Exit();
                     break;
                 case "!raw":
                     break;
@@ -45,6 +48,14 @@ namespace tor
                     threadS.Start(e);
                     break;
             }
+        }
+
+        //name: IsOperator
+        //desc: only the channel's operators may move or stop the bot
+        private static bool IsOperator(IrcEventArgs e)
+        {
+            ChannelUser user = BotTorrent.bot.botClient.GetChannelUser(e.Data.Channel, e.Data.Nick);
+            return user != null && user.IsOp;
         }
         #endregion
 
@@ -114,7 +125,14 @@ namespace tor
                 BotTorrent.bot.botClient.RfcPrivmsg(e.Data.Channel, "Syntax: !downloadtorrent <URL>. The torrent will be added to list of active torrents.");
                 return;
             }
-            TorrentService.Torrents.TorrentClient.StartTorrent(DownloadFile(e.Data.MessageArray[1]));
+            try
+            {
+                TorrentService.Torrents.TorrentClient.StartTorrent(DownloadFile(e.Data.MessageArray[1]));
+            }
+            catch (Exception ex)
+            {
+                BotTorrent.bot.botClient.RfcPrivmsg(e.Data.Channel, "Could not start the torrent: " + ex.Message);
+            }
         }
 
         public static string DownloadFile(string filetoget)
@@ -130,6 +148,8 @@ namespace tor
             try
             {
                 WebRequest request = WebRequest.Create(url);
+                if (!(request is HttpWebRequest)) //only http and https links are fetched
+                    throw new NotSupportedException("only http and https links are taken");
                 if (request != null)
                 {
                     response = request.GetResponse();
@@ -152,6 +172,12 @@ namespace tor
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                if (localStream != null) //no partial file is left as a torrent
+                {
+                    localStream.Close();
+                    File.Delete(PathAndFileName);
+                }
+                throw;
             }
             finally
             {

@@ -53,7 +53,7 @@ namespace tor
                         }
                     }
                 }
-                catch (Exception e) { }
+                catch (Exception e) { Console.WriteLine(e.Message); }
             }
         }
 
@@ -87,12 +87,20 @@ namespace tor
             int x = 0;
             do
             {
-                string filetodl = IrcBot.DownloadFile(BotTorrent.rssFeedManager.RssItemList[x].RssTorrentUrl);
-                TorrentService.Torrents.TorrentClient.StartTorrent(filetodl, BotTorrent.rssFeedManager.RssItemList[x].RssTorrentName);
-                x++;
-                if (BotTorrent.bot.botClient.IsConnected)
+                try
                 {
-                    BotTorrent.bot.botClient.SendMessage(SendType.Message, BotTorrent.bot.botSettings.ircChannel,"RSS: Started torrent " + BotTorrent.rssFeedManager.RssItemList[x - 1].RssTorrentName);
+                    string filetodl = IrcBot.DownloadFile(BotTorrent.rssFeedManager.RssItemList[x].RssTorrentUrl);
+                    TorrentService.Torrents.TorrentClient.StartTorrent(filetodl, BotTorrent.rssFeedManager.RssItemList[x].RssTorrentName);
+                    x++;
+                    if (BotTorrent.bot.botClient.IsConnected)
+                    {
+                        BotTorrent.bot.botClient.SendMessage(SendType.Message, BotTorrent.bot.botSettings.ircChannel,"RSS: Started torrent " + BotTorrent.rssFeedManager.RssItemList[x - 1].RssTorrentName);
+                    }
+                }
+                catch (Exception e) //an item that fails is passed over, not the rest of the queue
+                {
+                    Console.WriteLine(e.Message);
+                    x++;
                 }
             } while (x < BotTorrent.misc.MaxDownloads && x < BotTorrent.rssFeedManager.RssItemList.Count);
         }
@@ -208,7 +216,10 @@ namespace tor
             XmlDocument doc = new XmlDocument();
             doc.Load(ConfigFile);
             XmlNode node = doc.SelectSingleNode("//settings/Email[@enabled='true']");
-            SmtpServer = node["SmtpServer"].InnerText;           
+            if (node != null)
+            {
+                SmtpServer = node["SmtpServer"].InnerText;
+            }
         }
     }
 }

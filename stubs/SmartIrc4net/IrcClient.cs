@@ -1,8 +1,11 @@
 // Stand-in for the SmartIrc4net library, which no registry here serves: a small working IRC client
-// with only the members that the bot calls. It sends NICK/USER/JOIN/PART/PRIVMSG/QUIT, answers PING
-// and raises events for the lines it reads; the Auto* and other tuning properties have no behaviour.
+// with only the members that the bot calls. It sends NICK/USER/JOIN/PART/PRIVMSG/QUIT, answers PING,
+// raises events for the lines it reads and keeps the users of its channels and their operator status;
+// the Auto* and other tuning properties have no behaviour.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 
@@ -36,12 +39,20 @@ namespace Meebey.SmartIrc4net
         public string ErrorMessage;
     }
 
+    public class ChannelUser
+    {
+        public bool IsOp;
+    }
+
     public class IrcClient
     {
         private TcpClient tcp;
         private StreamReader reader;
         private NetworkStream stream;
         private readonly object sendLock = new object();
+        private string nickname;
+        //channel -> nick -> user, from NAMES, JOIN, PART, KICK, QUIT, NICK and MODE
+        private readonly Dictionary<string, Dictionary<string, ChannelUser>> channels = new Dictionary<string, Dictionary<string, ChannelUser>>(StringComparer.OrdinalIgnoreCase);
 
         public Encoding Encoding = Encoding.UTF8;
         public int SendDelay;
@@ -74,6 +85,7 @@ namespace Meebey.SmartIrc4net
 
         public void Login(string nick, string realname, int usermode, string username)
         {
+            nickname = nick;
             WriteLine("NICK " + nick);
             WriteLine("USER " + username + " " + usermode + " * :" + realname);
         }
@@ -101,6 +113,17 @@ namespace Meebey.SmartIrc4net
         public void SendMessage(SendType type, string destination, string text)
         {
             RfcPrivmsg(destination, text);
+        }
+
+        //null when the nick is not known in that channel
+        public ChannelUser GetChannelUser(string channel, string nick)
+        {
+            lock (channels)
+            {
+                Dictionary<string, ChannelUser> users;
+                ChannelUser user;
+                return channel != null && nick != null && channels.TryGetValue(channel, out users) && users.TryGetValue(nick, out user) ? user : null;
+            }
         }
 
         //reads lines until the server closes the connection
@@ -144,6 +167,11 @@ namespace Meebey.SmartIrc4net
             data.Message = message;
             data.MessageArray = message == null ? null : message.Split(' ');
             IrcEventArgs e = new IrcEventArgs { Data = data };
+            List<string> args = words.Skip(1).ToList();
+            if (trailing != null)
+                args.Add(trailing);
+            lock (channels)
+                Sync(command, data.Nick, args);
 
             if (OnRawMessage != null) OnRawMessage(this, e);
             if (command == "PING")
@@ -157,6 +185,70 @@ namespace Meebey.SmartIrc4net
             }
             else if (command == "PRIVMSG" && OnQueryMessage != null)
                 OnQueryMessage(this, e);
+        }
+
+        private Dictionary<string, ChannelUser> Users(string channel)
+        {
+            Dictionary<string, ChannelUser> users;
+            if (!channels.TryGetValue(channel, out users))
+                channels[channel] = users = new Dictionary<string, ChannelUser>(StringComparer.OrdinalIgnoreCase);
+            return users;
+        }
+
+        private void Sync(string command, string nick, List<string> args)
+        {
+            ChannelUser user;
+            if (command == "353" && args.Count >= 4) //me = #channel :@op +voiced plain
+            {
+                foreach (string name in args[3].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    string bare = name.TrimStart('~', '&', '@', '%', '+');
+                    Users(args[2])[bare] = new ChannelUser { IsOp = name.Substring(0, name.Length - bare.Length).Contains("@") };
+                }
+            }
+            else if (command == "JOIN" && args.Count >= 1)
+            {
+                if (nick == nickname)
+                    channels.Remove(args[0]);
+                Users(args[0])[nick] = new ChannelUser();
+            }
+            else if ((command == "PART" || command == "KICK") && args.Count >= 1)
+            {
+                string gone = command == "KICK" && args.Count >= 2 ? args[1] : nick;
+                if (gone == nickname)
+                    channels.Remove(args[0]);
+                else
+                    Users(args[0]).Remove(gone);
+            }
+            else if ((command == "QUIT" || command == "NICK") && nick != "")
+            {
+                foreach (Dictionary<string, ChannelUser> users in channels.Values)
+                    if (users.TryGetValue(nick, out user))
+                    {
+                        users.Remove(nick);
+                        if (command == "NICK" && args.Count >= 1)
+                            users[args[0]] = user;
+                    }
+            }
+            else if (command == "MODE" && args.Count >= 2 && channels.ContainsKey(args[0]))
+            {
+                //each of these modes takes a parameter, l only when it is set
+                bool adding = true;
+                int next = 2;
+                foreach (char mode in args[1])
+                {
+                    if (mode == '+' || mode == '-')
+                        adding = mode == '+';
+                    else if ("qaohvbeIk".IndexOf(mode) >= 0 || mode == 'l' && adding)
+                    {
+                        string target = next < args.Count ? args[next++] : null;
+                        if (mode == 'o' && target != null && channels[args[0]].TryGetValue(target, out user))
+                            user.IsOp = adding;
+                    }
+                }
+            }
+            if (command == "NICK" && nick == nickname && args.Count >= 1)
+                nickname = args[0];
         }
 
         //a line sent while not connected is dropped

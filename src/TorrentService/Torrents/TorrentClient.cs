@@ -33,6 +33,9 @@ namespace TorrentService.Torrents
             BotTorrent.torrents.Add(tmanager);
             tmanager.PieceHashed += new System.EventHandler<MonoTorrent.Client.PieceHashedEventArgs>(main_OnPieceHashed);
             tmanager.TorrentStateChanged += new System.EventHandler<MonoTorrent.Client.TorrentStateChangedEventArgs>(main_OnTorrentStateChanged);
+            BotTorrent.engine.ConnectionManager.PeerMessageTransferred -= new EventHandler<PeerMessageEventArgs>(ConnectionManager_PeerMessageTransferred); //the engine's handlers are added once, not once a torrent
+            BotTorrent.engine.ConnectionManager.PeerConnected -= new EventHandler<PeerConnectionEventArgs>(ConnectionManager_PeerConnected);
+            BotTorrent.engine.ConnectionManager.PeerDisconnected -= new EventHandler<PeerConnectionEventArgs>(ConnectionManager_PeerDisconnected);
             BotTorrent.engine.ConnectionManager.PeerMessageTransferred += new EventHandler<PeerMessageEventArgs>(ConnectionManager_PeerMessageTransferred);
             BotTorrent.engine.ConnectionManager.PeerConnected += new EventHandler<PeerConnectionEventArgs>(ConnectionManager_PeerConnected);
             BotTorrent.engine.ConnectionManager.PeerDisconnected += new EventHandler<PeerConnectionEventArgs>(ConnectionManager_PeerDisconnected);
@@ -49,6 +52,9 @@ namespace TorrentService.Torrents
             BotTorrent.torrents.Add(tmanager);
             tmanager.PieceHashed += new System.EventHandler<MonoTorrent.Client.PieceHashedEventArgs>(main_OnPieceHashed);
             tmanager.TorrentStateChanged += new System.EventHandler<MonoTorrent.Client.TorrentStateChangedEventArgs>(main_OnTorrentStateChanged);
+            BotTorrent.engine.ConnectionManager.PeerMessageTransferred -= new EventHandler<PeerMessageEventArgs>(ConnectionManager_PeerMessageTransferred); //the engine's handlers are added once, not once a torrent
+            BotTorrent.engine.ConnectionManager.PeerConnected -= new EventHandler<PeerConnectionEventArgs>(ConnectionManager_PeerConnected);
+            BotTorrent.engine.ConnectionManager.PeerDisconnected -= new EventHandler<PeerConnectionEventArgs>(ConnectionManager_PeerDisconnected);
             BotTorrent.engine.ConnectionManager.PeerMessageTransferred += new EventHandler<PeerMessageEventArgs>(ConnectionManager_PeerMessageTransferred);
             BotTorrent.engine.ConnectionManager.PeerConnected += new EventHandler<PeerConnectionEventArgs>(ConnectionManager_PeerConnected);
             BotTorrent.engine.ConnectionManager.PeerDisconnected += new EventHandler<PeerConnectionEventArgs>(ConnectionManager_PeerDisconnected);
