@@ -78,20 +78,15 @@ namespace tor
             BotTorrent.bot.botClient.OnRawMessage += new IrcEventHandler(OnRawMessage);
             BotTorrent.bot.botClient.OnChannelMessage += new IrcEventHandler(OnChannelMessage);
 
-            string[] serverlist;
-            int port;
-            string[] array = new string[2];
-            array[0] = BotTorrent.bot.botSettings.ircServer;
-            array[1] = "irc.fallback.example";
-            serverlist = array;
-            port = BotTorrent.bot.botSettings.ircServerPort;
+            string[] serverlist = new string[] { BotTorrent.bot.botSettings.ircServer, "irc.fallback.example" };
+            int port = BotTorrent.bot.botSettings.ircServerPort;
             try
             {
                 BotTorrent.bot.botClient.Connect(serverlist, port);
             }
-            catch (ConnectionException RA)
+            catch (ConnectionException e)
             {
-                Console.WriteLine("couldn't connect! Reason: " + RA.Message);
+                Console.WriteLine("couldn't connect! Reason: " + e.Message);
                 BotTorrent.Exit();
             }
 
@@ -106,10 +101,10 @@ namespace tor
             {
                 BotTorrent.Exit();
             }
-            catch (Exception RA)
+            catch (Exception e)
             {
-                Console.WriteLine("Error occurred! Message: " + RA.Message);
-                Console.WriteLine("Exception: " + RA.StackTrace);
+                Console.WriteLine("Error occurred! Message: " + e.Message);
+                Console.WriteLine("Exception: " + e.StackTrace);
                 BotTorrent.Exit();
             }
         }
@@ -135,9 +130,8 @@ namespace tor
             }
         }
 
-        public static string DownloadFile(string filetoget)
+        public static string DownloadFile(string url)
         {
-            string url = filetoget;
             string filename = Path.GetFileName(url);
             string PathAndFileName = Path.Combine(BotTorrent.misc.torrentsPath, filename);
             int BytesProcessed = 0;
@@ -196,7 +190,7 @@ namespace tor
             string tstatus = null;
             for (int i = 0; i < totalTorrents; i++)
             {
-                tstatus = string.Format("\u0002{0}\u0002)" + " " + "\u0002Name\u0002[{1}] \u0002Progress\u0002[{2}] \u0002DL\u0002[{3}K/s]", i + 1 , BotTorrent.torrents[i].Torrent.Name, BotTorrent.torrents[i].Progress, BotTorrent.torrents[i].Monitor.DownloadSpeed);
+                tstatus = string.Format("\u0002{0}\u0002) \u0002Name\u0002[{1}] \u0002Progress\u0002[{2}] \u0002DL\u0002[{3}K/s]", i + 1 , BotTorrent.torrents[i].Torrent.Name, BotTorrent.torrents[i].Progress, BotTorrent.torrents[i].Monitor.DownloadSpeed);
                 BotTorrent.bot.botClient.SendMessage(SendType.Message, e.Data.Channel, tstatus);
             }
             BotTorrent.bot.botClient.SendMessage(SendType.Message, e.Data.Channel, "Total DL speed: " + BotTorrent.engine.TotalDownloadSpeed + ". Total Upload Speed: " + BotTorrent.engine.TotalUploadSpeed + "Conn: " + BotTorrent.engine.ConnectionManager.OpenConnections);
