@@ -22,7 +22,6 @@ namespace tor
 
             foreach (XmlNode node in nodeList)
             {
-                string newLink = node["link"].InnerText;
                 RssFeed newFeed = new RssFeed(node["link"].InnerText, node["filter"].InnerText);
                 RssFeeds.Add(newFeed);
             }
@@ -32,15 +31,15 @@ namespace tor
         {
             foreach (RssFeed feed in RssFeeds)
             {
-                string url = null;
+                string feedXml = null;
                 try
                 {
                     using (WebClient client = new WebClient())
                     {
-                        url = client.DownloadString(feed.RssFeedURL);
+                        feedXml = client.DownloadString(feed.RssFeedURL);
                     }
                     XmlDocument xmlFeed = new XmlDocument();
-                    xmlFeed.LoadXml(url);
+                    xmlFeed.LoadXml(feedXml);
                     XmlNodeList nodeList = xmlFeed.SelectNodes("//channel/item");
                     foreach (XmlNode item in nodeList)
                     {
