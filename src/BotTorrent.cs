@@ -11,10 +11,10 @@ using System.IO;
 public class BotTorrent
 {
     //global classes
-    public static tor.Settings misc = new tor.Settings();
-    public static EngineSettings engineSettings = new EngineSettings(misc.downloadsPath,
-        misc.listenPort, misc.MaxConnections, misc.MaxHalfOpenConnections, misc.MaxDownloadSpeed,
-        misc.MaxUploadSpeed, EncryptionType.RC4Full, misc.AllowLegacyConnections);
+    public static tor.Settings settings = new tor.Settings();
+    public static EngineSettings engineSettings = new EngineSettings(settings.downloadsPath,
+        settings.listenPort, settings.MaxConnections, settings.MaxHalfOpenConnections, settings.MaxDownloadSpeed,
+        settings.MaxUploadSpeed, EncryptionType.RC4Full, settings.AllowLegacyConnections);
     public static ClientEngine engine;
     public static TorrentSettings torrentDefaults = new TorrentSettings(4, 150, 5, 10);
     public static List<TorrentManager> torrents;
@@ -32,11 +32,11 @@ public class BotTorrent
         peers = new List<PeerId>();
 
         //startup engine settings
-        engineSettings.AllowLegacyConnections = misc.AllowLegacyConnections;
-        engineSettings.GlobalMaxConnections = misc.MaxConnections;
-        engineSettings.GlobalMaxDownloadSpeed = misc.MaxDownloadSpeed;
-        engineSettings.GlobalMaxHalfOpenConnections = misc.MaxHalfOpenConnections;
-        engineSettings.GlobalMaxUploadSpeed = misc.MaxUploadSpeed;
+        engineSettings.AllowLegacyConnections = settings.AllowLegacyConnections;
+        engineSettings.GlobalMaxConnections = settings.MaxConnections;
+        engineSettings.GlobalMaxDownloadSpeed = settings.MaxDownloadSpeed;
+        engineSettings.GlobalMaxHalfOpenConnections = settings.MaxHalfOpenConnections;
+        engineSettings.GlobalMaxUploadSpeed = settings.MaxUploadSpeed;
         engineSettings.MinEncryptionLevel = EncryptionType.RC4Full;
 
         listener = new Top10Listener(25);
@@ -60,7 +60,7 @@ public class BotTorrent
         InitTorrentEngine();
 
         //resume old torrents      
-        if (misc.ResumeOnAppStart)
+        if (settings.ResumeOnAppStart)
         {
             LoadOldTorrents();
         }
@@ -75,16 +75,16 @@ public class BotTorrent
 
     private static void DeleteOldTorrents()
     {
-        if (Directory.Exists(misc.downloadsPath))
+        if (Directory.Exists(settings.downloadsPath))
         {
             try
             {
-                Directory.Delete(misc.downloadsPath, true);
+                Directory.Delete(settings.downloadsPath, true);
             }
             catch (Exception e) { }
             try
             {
-                Directory.CreateDirectory(misc.downloadsPath);
+                Directory.CreateDirectory(settings.downloadsPath);
             }
             catch (Exception e) { }
         }
@@ -92,11 +92,11 @@ public class BotTorrent
 
     private static void LoadOldTorrents()
     {
-        if (!Directory.Exists(misc.torrentsPath))
+        if (!Directory.Exists(settings.torrentsPath))
         {
-            Directory.CreateDirectory(misc.torrentsPath);
+            Directory.CreateDirectory(settings.torrentsPath);
         }
-        string[] torrentsInDir = Directory.GetFiles(misc.torrentsPath);
+        string[] torrentsInDir = Directory.GetFiles(settings.torrentsPath);
         for (int i = 0; i < torrentsInDir.Length; i++)
         {
             if (torrentsInDir[i].EndsWith(".torrent"))

@@ -133,7 +133,7 @@ namespace tor
         public static string DownloadFile(string url)
         {
             string filename = Path.GetFileName(url);
-            string PathAndFileName = Path.Combine(BotTorrent.misc.torrentsPath, filename);
+            string PathAndFileName = Path.Combine(BotTorrent.settings.torrentsPath, filename);
             int BytesProcessed = 0;
             Stream remoteStream = null;
             Stream localStream = null;

@@ -15,7 +15,7 @@ namespace tor
 
         public RssFeedManager()
         {
-            string file = BotTorrent.misc.ConfigFile;
+            string file = BotTorrent.settings.ConfigFile;
             XmlDocument doc = new XmlDocument();
             doc.Load(file);
             XmlNodeList nodeList = doc.SelectNodes("//settings/feeds/feed[@enabled=\'true\']");
@@ -101,7 +101,7 @@ namespace tor
                     Console.WriteLine(e.Message);
                     x++;
                 }
-            } while (x < BotTorrent.misc.MaxDownloads && x < BotTorrent.rssFeedManager.RssItemList.Count);
+            } while (x < BotTorrent.settings.MaxDownloads && x < BotTorrent.rssFeedManager.RssItemList.Count);
         }
     }
 

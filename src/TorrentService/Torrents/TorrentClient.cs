@@ -27,7 +27,7 @@ namespace TorrentService.Torrents
             sw.Close();
 
             Torrent torrent = Torrent.Load(filetoload);
-            TorrentManager tmanager = new TorrentManager(torrent,BotTorrent.misc.downloadsPath,BotTorrent.torrentDefaults);
+            TorrentManager tmanager = new TorrentManager(torrent,BotTorrent.settings.downloadsPath,BotTorrent.torrentDefaults);
 
             BotTorrent.engine.Register(tmanager);
             BotTorrent.torrents.Add(tmanager);
@@ -46,7 +46,7 @@ namespace TorrentService.Torrents
         public static void StartTorrent(string filetoload)
         {
             Torrent torrent = Torrent.Load(filetoload);
-            TorrentManager tmanager = new TorrentManager(torrent, BotTorrent.misc.downloadsPath, BotTorrent.torrentDefaults);
+            TorrentManager tmanager = new TorrentManager(torrent, BotTorrent.settings.downloadsPath, BotTorrent.torrentDefaults);
 
             BotTorrent.engine.Register(tmanager);
             BotTorrent.torrents.Add(tmanager);
