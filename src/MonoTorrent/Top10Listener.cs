@@ -13,7 +13,7 @@ namespace MonoTorrent
         private LinkedList<string> traces;
 
         /// <summary>
-        /// Constructsro the listener using the specified capacity
+        /// Constructs the listener using the specified capacity
         /// </summary>
         /// <param name="capacity"></param>
         public Top10Listener(int capacity)
