@@ -43,6 +43,10 @@ public class BotTorrent
 
         //start engine
         engine = new ClientEngine(engineSettings);
+        //the engine's peer handlers, added once for all the torrents
+        engine.ConnectionManager.PeerMessageTransferred += new EventHandler<PeerMessageEventArgs>(TorrentService.Torrents.TorrentClient.ConnectionManager_PeerMessageTransferred);
+        engine.ConnectionManager.PeerConnected += new EventHandler<PeerConnectionEventArgs>(TorrentService.Torrents.TorrentClient.ConnectionManager_PeerConnected);
+        engine.ConnectionManager.PeerDisconnected += new EventHandler<PeerConnectionEventArgs>(TorrentService.Torrents.TorrentClient.ConnectionManager_PeerDisconnected);
         GC.KeepAlive(engine);
     }
 

@@ -33,12 +33,6 @@ namespace TorrentService.Torrents
             BotTorrent.torrents.Add(tmanager);
             tmanager.PieceHashed += new System.EventHandler<MonoTorrent.Client.PieceHashedEventArgs>(main_OnPieceHashed);
             tmanager.TorrentStateChanged += new System.EventHandler<MonoTorrent.Client.TorrentStateChangedEventArgs>(main_OnTorrentStateChanged);
-            BotTorrent.engine.ConnectionManager.PeerMessageTransferred -= new EventHandler<PeerMessageEventArgs>(ConnectionManager_PeerMessageTransferred); //the engine's handlers are added once, not once a torrent
-            BotTorrent.engine.ConnectionManager.PeerConnected -= new EventHandler<PeerConnectionEventArgs>(ConnectionManager_PeerConnected);
-            BotTorrent.engine.ConnectionManager.PeerDisconnected -= new EventHandler<PeerConnectionEventArgs>(ConnectionManager_PeerDisconnected);
-            BotTorrent.engine.ConnectionManager.PeerMessageTransferred += new EventHandler<PeerMessageEventArgs>(ConnectionManager_PeerMessageTransferred);
-            BotTorrent.engine.ConnectionManager.PeerConnected += new EventHandler<PeerConnectionEventArgs>(ConnectionManager_PeerConnected);
-            BotTorrent.engine.ConnectionManager.PeerDisconnected += new EventHandler<PeerConnectionEventArgs>(ConnectionManager_PeerDisconnected);
             tmanager.TrackerManager.OnTrackerStateChange += new EventHandler<TrackerStateChangedEventArgs>(TrackerManager_OnTrackerStateChange);
             tmanager.Start();
         }
@@ -52,12 +46,6 @@ namespace TorrentService.Torrents
             BotTorrent.torrents.Add(tmanager);
             tmanager.PieceHashed += new System.EventHandler<MonoTorrent.Client.PieceHashedEventArgs>(main_OnPieceHashed);
             tmanager.TorrentStateChanged += new System.EventHandler<MonoTorrent.Client.TorrentStateChangedEventArgs>(main_OnTorrentStateChanged);
-            BotTorrent.engine.ConnectionManager.PeerMessageTransferred -= new EventHandler<PeerMessageEventArgs>(ConnectionManager_PeerMessageTransferred); //the engine's handlers are added once, not once a torrent
-            BotTorrent.engine.ConnectionManager.PeerConnected -= new EventHandler<PeerConnectionEventArgs>(ConnectionManager_PeerConnected);
-            BotTorrent.engine.ConnectionManager.PeerDisconnected -= new EventHandler<PeerConnectionEventArgs>(ConnectionManager_PeerDisconnected);
-            BotTorrent.engine.ConnectionManager.PeerMessageTransferred += new EventHandler<PeerMessageEventArgs>(ConnectionManager_PeerMessageTransferred);
-            BotTorrent.engine.ConnectionManager.PeerConnected += new EventHandler<PeerConnectionEventArgs>(ConnectionManager_PeerConnected);
-            BotTorrent.engine.ConnectionManager.PeerDisconnected += new EventHandler<PeerConnectionEventArgs>(ConnectionManager_PeerDisconnected);
             tmanager.TrackerManager.OnTrackerStateChange += new EventHandler<TrackerStateChangedEventArgs>(TrackerManager_OnTrackerStateChange);
             tmanager.Start();
         }
@@ -67,19 +55,19 @@ namespace TorrentService.Torrents
             BotTorrent.listener.WriteLine(e.NewState.ToString());
         }
 
-        private static void ConnectionManager_PeerDisconnected(object sender, PeerConnectionEventArgs e)
+        internal static void ConnectionManager_PeerDisconnected(object sender, PeerConnectionEventArgs e)
         {
             lock (BotTorrent.peers)
                 BotTorrent.peers.Remove(e.PeerID);
         }
 
-        private static void ConnectionManager_PeerConnected(object sender, PeerConnectionEventArgs e)
+        internal static void ConnectionManager_PeerConnected(object sender, PeerConnectionEventArgs e)
         {
             lock (BotTorrent.peers)
                 BotTorrent.peers.Add(e.PeerID);
         }
 
-        private static void ConnectionManager_PeerMessageTransferred(object sender, PeerMessageEventArgs e)
+        internal static void ConnectionManager_PeerMessageTransferred(object sender, PeerMessageEventArgs e)
         {
             if ((DateTime.Now - last) > new TimeSpan(0, 0, 3))
             {
