@@ -92,7 +92,7 @@ namespace Meebey.SmartIrc4net
 
         public void RfcJoin(string channel)
         {
-            WriteLine("JOIN " + channel);
+            RfcJoin(channel, null);
         }
 
         public void RfcJoin(string channel, string key)
